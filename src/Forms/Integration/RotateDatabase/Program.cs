@@ -177,7 +177,7 @@ namespace BralaNor.Forms.Integration.RotateDatabase
                     // A null scalar from an empty result set is not DBNull, so it reaches the
                     // unboxing cast, which yields a null T?. The unboxing cast requires the column
                     // type to be exactly T.
-                    return (val is DBNull) ? (T?) null : (T) val;
+                    return (val is DBNull) ? (T?) null : (T?) val;
                 }
             }
         }
