@@ -70,34 +70,42 @@ namespace BralaNor.Forms.Integration.RotateDatabase
 
                 // save state to new db
                 Console.WriteLine("Saving state to new database");
-                // PrepareDb deletes the new file again if its creation fails, so a rerun is not
-                // blocked by the check above.
+                // PrepareDb deletes the new file again if its creation fails, and the catch below
+                // deletes it if a later step fails, so a rerun is not blocked by the check above.
                 DataAccess.PrepareDb(newDbFilePath);
-                var newDataAccess = new DataAccess(newDbFilePath);
-                // These are UPDATEs, so they rely on the create script having inserted the single
-                // Activation and Configuration rows.
-                newDataAccess.SaveActivation(activation);
-                newDataAccess.SaveConfigurationTable(configurationTable);
-                // Inserting in old QueueId order lets the new identity values come out in the same
-                // relative order.
-                foreach (var q in queues.OrderBy(x => x.QueueId))
+                try
                 {
-                    ExecuteNonQuery(newDbFilePath,
-                        "INSERT INTO Queue ( [Name], LastRfiPkId, LastIntegrationSequence ) VALUES ( @name, @lastRfiPkId, @lastIntegrationSequence )",
-                        new Dictionary<string, object>
-                        {
-                            {"@name", q.Name},
-                            {"@lastRfiPkId", q.LastRfiPKId},
-                            {"@lastIntegrationSequence", q.LastIntegrationSequence}
-                        });
-                }
+                    var newDataAccess = new DataAccess(newDbFilePath);
+                    // These are UPDATEs, so they rely on the create script having inserted the single
+                    // Activation and Configuration rows.
+                    newDataAccess.SaveActivation(activation);
+                    newDataAccess.SaveConfigurationTable(configurationTable);
+                    // Inserting in old QueueId order lets the new identity values come out in the same
+                    // relative order.
+                    foreach (var q in queues.OrderBy(x => x.QueueId))
+                    {
+                        ExecuteNonQuery(newDbFilePath,
+                            "INSERT INTO Queue ( [Name], LastRfiPkId, LastIntegrationSequence ) VALUES ( @name, @lastRfiPkId, @lastIntegrationSequence )",
+                            new Dictionary<string, object>
+                            {
+                                {"@name", q.Name},
+                                {"@lastRfiPkId", q.LastRfiPKId},
+                                {"@lastIntegrationSequence", q.LastIntegrationSequence}
+                            });
+                    }
 
-                int nextDispatchId = maxDispatchId + 1;
-                // Reseeds the new Dispatch identity past every old id. For example, a max of 41
-                // makes the next dispatch 42, so ids do not repeat across rotations.
-                ExecuteNonQuery(
-                    newDbFilePath,
-                    string.Format("ALTER TABLE [Dispatch] ALTER COLUMN [DispatchId] IDENTITY ({0},1)", nextDispatchId));
+                    int nextDispatchId = maxDispatchId + 1;
+                    // Reseeds the new Dispatch identity past every old id. For example, a max of 41
+                    // makes the next dispatch 42, so ids do not repeat across rotations.
+                    ExecuteNonQuery(
+                        newDbFilePath,
+                        string.Format("ALTER TABLE [Dispatch] ALTER COLUMN [DispatchId] IDENTITY ({0},1)", nextDispatchId));
+                }
+                catch
+                {
+                    FileUtil.TryDeleteFile(newDbFilePath);
+                    throw;
+                }
 
                 // move transformer files around
                 Console.WriteLine("Renaming old database");
