@@ -137,8 +137,7 @@ namespace BralaNor.Forms.Integration.RotateDatabase
                 foreach (var svc in ServiceController.GetServices())
                 {
                     const string dataIntegrationServiceName = "WELDETODataIntegrationService.exe";
-                    var name = svc.ServiceName;
-                    if (name == dataIntegrationServiceName)
+                    if (svc.ServiceName == dataIntegrationServiceName)
                     {
                         switch (svc.Status)
                         {
