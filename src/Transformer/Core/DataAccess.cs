@@ -58,7 +58,7 @@ namespace BralaNor.Transformer.Core
         /// </summary>
         public Activation LoadActivation()
         {
-            var header = new Activation();
+            var activation = new Activation();
             using (var conn = new SqlCeConnection(GetConnectionString(_dbPath)))
             {
                 conn.Open();
@@ -74,26 +74,26 @@ namespace BralaNor.Transformer.Core
 
                         // The double cast unboxes the stored int before converting it to the enum.
                         // Values outside the enum are kept unchecked.
-                        header.Status = (ActivationStatus)(int) reader["Status"]; // not null
+                        activation.Status = (ActivationStatus)(int) reader["Status"]; // not null
 
                         var idx = reader.GetOrdinal("ActivationId");
-                        header.ActivationId = !reader.IsDBNull(idx) ? (string) reader[idx] : null; // allow null
+                        activation.ActivationId = !reader.IsDBNull(idx) ? (string) reader[idx] : null; // allow null
 
                         idx = reader.GetOrdinal("ApiKey");
-                        header.ApiKey = !reader.IsDBNull(idx) ? (string) reader[idx] : null; // allow null
+                        activation.ApiKey = !reader.IsDBNull(idx) ? (string) reader[idx] : null; // allow null
 
                         idx = reader.GetOrdinal("ActivateTimestampUtc");
-                        header.ActivateTimestampUtc = !reader.IsDBNull(idx) ? (DateTime?) reader[idx] : null; // allow null
+                        activation.ActivateTimestampUtc = !reader.IsDBNull(idx) ? (DateTime?) reader[idx] : null; // allow null
 
                         idx = reader.GetOrdinal("SuspendTimestampUtc");
-                        header.SuspendTimestampUtc = !reader.IsDBNull(idx) ? (DateTime?) reader[idx] : null; // allow null
+                        activation.SuspendTimestampUtc = !reader.IsDBNull(idx) ? (DateTime?) reader[idx] : null; // allow null
 
                         if (reader.Read())
                             throw new ApplicationException("There is more than one activation table row.");
                     }
                 }
             }
-            return header;
+            return activation;
         }
 
         /// <summary>
@@ -101,7 +101,7 @@ namespace BralaNor.Transformer.Core
         /// </summary>
         public ConfigurationTable LoadConfigurationTable()
         {
-            var header = new ConfigurationTable();
+            var configurationTable = new ConfigurationTable();
             using (var conn = new SqlCeConnection(GetConnectionString(_dbPath)))
             {
                 conn.Open();
@@ -116,20 +116,20 @@ namespace BralaNor.Transformer.Core
                             throw new ApplicationException("The configuration table row is missing.");
 
                         var idx = reader.GetOrdinal("LocalProtectionKeyName");
-                        header.LocalProtectionKeyName = !reader.IsDBNull(idx) ? (string) reader[idx] : null; // allow null
+                        configurationTable.LocalProtectionKeyName = !reader.IsDBNull(idx) ? (string) reader[idx] : null; // allow null
 
                         idx = reader.GetOrdinal("CompanyId");
-                        header.CompanyId = !reader.IsDBNull(idx) ? (int?) reader[idx] : null; // allow null
+                        configurationTable.CompanyId = !reader.IsDBNull(idx) ? (int?) reader[idx] : null; // allow null
 
                         idx = reader.GetOrdinal("CompanyApiKey");
-                        header.CompanyApiKey = !reader.IsDBNull(idx) ? (string) reader[idx] : null; // allow null
+                        configurationTable.CompanyApiKey = !reader.IsDBNull(idx) ? (string) reader[idx] : null; // allow null
 
                         if (reader.Read())
                             throw new ApplicationException("There is more than one configuration table row.");
                     }
                 }
             }
-            return header;
+            return configurationTable;
         }
 
         /// <summary>
